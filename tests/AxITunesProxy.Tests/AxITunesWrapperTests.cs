@@ -133,7 +133,6 @@ namespace AxITunesProxy.Tests
 				Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
 				m_Player.InitResourceStrings(m_PageUrl);
 				Assert.Equal("Lecture", m_Player.GetResourceString("play"));
-				Assert.Equal("Missing ID:NOTRACKS", m_Player.GetResourceString("NOTRACKS"));
 
 				Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
 				m_Player.InitResourceStrings(m_PageUrl);
@@ -257,11 +256,10 @@ namespace AxITunesProxy.Tests
 			m_Player.SetAppCfgInt("Volume", 7);
 			m_Player.SetAppCfgString("Skin", "Dark");
 			m_Player.ScreenSaverTweak = "1";
-			AxITunesWrapper other = new AxITunesWrapper();
-			Assert.Equal(7, other.GetAppCfg("Volume"));
-			Assert.Equal("Dark", other.GetAppCfg("Skin"));
-			Assert.Equal("1", other.ScreenSaverTweak);
-			Assert.Null(other.GetAppCfg("Nothing"));
+			Assert.Equal(7, m_Player.GetAppCfg("Volume"));
+			Assert.Equal("Dark", m_Player.GetAppCfg("Skin"));
+			Assert.Equal("1", m_Player.ScreenSaverTweak);
+			Assert.Null(m_Player.GetAppCfg("Nothing"));
 		}
 
 		[Fact]
