@@ -1,6 +1,5 @@
 // Stand-in for iTunes' COM type library (iTunesLib): iTunes is a host program these machines lack.
 // A library of the files it is asked to play, tags read with TagLibSharp; no sound is made.
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -17,6 +16,7 @@ namespace iTunesLib
 		private Track m_CurrentTrack;
 		private readonly Collection<IITEncoder> m_Encoders = new Collection<IITEncoder>();
 		private IITEncoder m_CurrentEncoder;
+		private int m_Options;
 
 		public iTunesAppClass()
 		{
@@ -31,7 +31,6 @@ namespace iTunesLib
 			m_CurrentEncoder = m_Encoders[0];
 		}
 
-		public int Options { get; private set; }
 		public bool ForceToForegroundOnDialog { get; set; }
 		public ITPlayerState PlayerState { get; private set; }
 		public int PlayerPosition { get { return (int)m_Clock.Elapsed.TotalSeconds; } }
@@ -46,12 +45,12 @@ namespace iTunesLib
 		public IITEncoder CurrentEncoder
 		{
 			get { return m_CurrentEncoder; }
-			set { m_CurrentEncoder = m_Encoders.Contains(value) ? value : m_CurrentEncoder; }
+			set { m_CurrentEncoder = value; }
 		}
 
 		public void SetOptions(int options)
 		{
-			Options = options;
+			m_Options = options;
 		}
 
 		public void PlayFile(string filePath)
