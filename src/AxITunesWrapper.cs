@@ -537,7 +537,7 @@ namespace AxITunesProxy
 		public bool IsPluginDisabled()
 		{
 			RegistryKey regWMPHealth = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\MediaPlayer\Health");
-			String[] regWMPHealthSubkeys = regWMPHealth.GetSubKeyNames();
+			String[] regWMPHealthSubkeys = (regWMPHealth != null) ? regWMPHealth.GetSubKeyNames() : new String[0];
 
 			//Are we processing an active player
 			Process[] treatments = Process.GetProcessesByName("wmplayer");   
@@ -559,7 +559,7 @@ namespace AxITunesProxy
 				}
 				else
 				{	
-					regWMPHealth.Close();
+					if (regWMPHealth != null) regWMPHealth.Close();
 					return false;
 				}					
 			}
@@ -567,6 +567,7 @@ namespace AxITunesProxy
 			{
 				if (regWMPHealthSubkeys.Length == 0)
 				{
+					if (regWMPHealth != null) regWMPHealth.Close();
 					if (IsHPTunesPluginDisabled()) //the subkeys are deleted when a user uses "clear histroy". Check the location used by the other key
 					{
 						return true; 
@@ -1391,6 +1392,7 @@ namespace AxITunesProxy
 						textReader = new FileInfo(resPath).OpenText();
 					}
 				}
+				textReader.Close();
 			}
 		}
 

@@ -295,12 +295,12 @@ namespace AxITunesProxy.Tests
 			Assert.True(m_Player.IsMediaPlayerSetupComplete());
 			Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows Media");
 
-			// With no health records, the plug-in's own Running value tells.
-			Key(player + @"\Health");
+			// With no health records, or no Health key, the plug-in's own Running value tells.
 			RegistryKey plugin = Key(player + @"\UIPlugins\{2C5FD589-8320-45B9-8A33-39FFB37250D5}");
 			Assert.True(m_Player.IsMediaPlayerSetupComplete());
 			plugin.SetValue("Running", 0);
 			Assert.True(m_Player.IsPluginDisabled());
+			Key(player + @"\Health");
 			plugin.SetValue("Running", 1);
 			Assert.False(m_Player.IsPluginDisabled());
 
@@ -314,11 +314,13 @@ namespace AxITunesProxy.Tests
 			plugin.SetValue("Running", 0);
 			Assert.True(m_Player.IsPluginDisabled());
 
-			// A running player with no health records is taken as enabled.
+			// A running player with no health records, or no Health key, is taken as enabled.
 			Registry.CurrentUser.DeleteSubKeyTree(player + @"\Health\{Record}");
 			Process wmplayer = StartProcessNamed(m_Dir, "wmplayer");
 			try
 			{
+				Assert.False(m_Player.IsPluginDisabled());
+				Registry.CurrentUser.DeleteSubKeyTree(player + @"\Health");
 				Assert.False(m_Player.IsPluginDisabled());
 			}
 			finally
