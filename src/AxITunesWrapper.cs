@@ -463,10 +463,10 @@ namespace AxITunesProxy
 
 		private void KillAll(string strProcess)
 	    {
-			Process[] treatments = Process.GetProcessesByName(strProcess);            
-			foreach(Process treatment in treatments)
+			Process[] processes = Process.GetProcessesByName(strProcess);            
+			foreach(Process process in processes)
 			{
-				treatment.Kill();
+				process.Kill();
 			}
 		}
 
@@ -540,8 +540,8 @@ namespace AxITunesProxy
 			String[] regWMPHealthSubkeys = (regWMPHealth != null) ? regWMPHealth.GetSubKeyNames() : new String[0];
 
 			//Are we processing an active player
-			Process[] treatments = Process.GetProcessesByName("wmplayer");   
-			if (treatments.Length > 0)
+			Process[] processes = Process.GetProcessesByName("wmplayer");   
+			if (processes.Length > 0)
 			{
 				if (regWMPHealthSubkeys.Length> 0)
 				{
@@ -593,10 +593,10 @@ namespace AxITunesProxy
 			bool bVal = false;
 
 			//Has the user clicked the "express"button  on the installation page
-			RegistryKey regSubKeyName = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\MediaPlayer\UIPlugins");
-			if (regSubKeyName != null)
+			RegistryKey regUIPlugins = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\MediaPlayer\UIPlugins");
+			if (regUIPlugins != null)
 			{
-				String[] regWMPUIPLuginSubkeyNames = regSubKeyName.GetSubKeyNames();
+				String[] regWMPUIPLuginSubkeyNames = regUIPlugins.GetSubKeyNames();
 				if(regWMPUIPLuginSubkeyNames.Length > 0)
 				{
 					bVal = true;
@@ -607,8 +607,8 @@ namespace AxITunesProxy
 			RegistryKey regGUID = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows Media\WMSDK\General");
 			if (regGUID != null)
 			{
-				object rmValue = regGUID.GetValue("UniqueID");
-				if (rmValue != null)
+				object uniqueIDValue = regGUID.GetValue("UniqueID");
+				if (uniqueIDValue != null)
 				{
 					bVal = true;
 				}
@@ -628,8 +628,8 @@ namespace AxITunesProxy
 				}
 			}
 
-			if (regSubKeyName != null)
-				regSubKeyName.Close();
+			if (regUIPlugins != null)
+				regUIPlugins.Close();
 			if (regGUID != null)
 				regGUID.Close();
 			if (regPrivacy != null)
@@ -1182,45 +1182,45 @@ namespace AxITunesProxy
 				{
 					//hours?
 					double hours = Math.Floor(Seconds/3600);
-					double minutes = Seconds - (hours * 3600);
+					double seconds = Seconds - (hours * 3600);
 
-					if (minutes > 59)
+					if (seconds > 59)
 					{
-						double seconds = Math.Floor((minutes/60));
-						minutes = minutes - (seconds * 60);
+						double minutes = Math.Floor((seconds/60));
+						seconds = seconds - (minutes * 60);
 
-						if (seconds < 10)
+						if (minutes < 10)
 						{
-							strVal = hours + ":0" + seconds;
-							if (minutes < 10)
+							strVal = hours + ":0" + minutes;
+							if (seconds < 10)
 							{
-								strVal += ":0" + minutes;
+								strVal += ":0" + seconds;
 							}
 							else
 							{
-								strVal += ":" + minutes;
+								strVal += ":" + seconds;
 							}
 						}
 						else
 						{
-							strVal = hours + ":" + seconds;
-							if (minutes < 10)
+							strVal = hours + ":" + minutes;
+							if (seconds < 10)
 							{
-								strVal += ":0" + minutes;
+								strVal += ":0" + seconds;
 							}
 							else
 							{
-								strVal += ":" + minutes;
+								strVal += ":" + seconds;
 							}
 						}
 					}
-					else if (minutes < 10)
+					else if (seconds < 10)
 					{
-						strVal =  hours + ":00:0" + minutes; 
+						strVal =  hours + ":00:0" + seconds; 
 					}
 					else
 					{
-						strVal =  hours + ":00:" + minutes; 
+						strVal =  hours + ":00:" + seconds; 
 					}   
 
 				}
