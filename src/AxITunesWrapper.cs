@@ -145,7 +145,7 @@ namespace AxITunesProxy
 			{
 				if (m_iTunesApp != null)
 				{
-					m_iTunesApp.PlayFile((string)filePath);
+					m_iTunesApp.PlayFile(filePath);
 				}
 			}
 			catch (Exception e)
@@ -252,8 +252,7 @@ namespace AxITunesProxy
             {
                 if (m_iTunesApp != null)
                 {
-                    IITPlaylist playlist = m_iTunesApp.CreatePlaylist(playlistname);
-                    return playlist;
+                    return m_iTunesApp.CreatePlaylist(playlistname);
                 }
             }
             catch (Exception e)
@@ -269,9 +268,8 @@ namespace AxITunesProxy
 			{
 				if (m_iTunesApp != null)
 				{
-					object iitTrack = track as object;
-					IITConvertOperationStatus convOpStatus = m_iTunesApp.ConvertTrack2(ref iitTrack);
-					return convOpStatus;
+					object iitTrack = track;
+					return m_iTunesApp.ConvertTrack2(ref iitTrack);
 				}
 			}
 			catch (Exception e)
@@ -288,9 +286,8 @@ namespace AxITunesProxy
 			{
 				if (m_iTunesApp != null)
 				{
-					object iitTrackcoll = tracks as object;
-					IITConvertOperationStatus convOpStatus = m_iTunesApp.ConvertTracks2(ref iitTrackcoll);
-					return convOpStatus;
+					object iitTrackcoll = tracks;
+					return m_iTunesApp.ConvertTracks2(ref iitTrackcoll);
 				}
 			}
 			catch (Exception e)
@@ -429,7 +426,7 @@ namespace AxITunesProxy
 			{
 				if (rkApp != null)
 				{
-					if(((string)strVal) != null)
+					if(strVal != null)
 						rkApp.SetValue(strKey, strVal);
 					rkApp.Close();
 				}
@@ -798,8 +795,7 @@ namespace AxITunesProxy
 				{
 					if (m_iTunesApp != null)
 					{
-						IITLibraryPlaylist libraryPlaylist = m_iTunesApp.LibraryPlaylist;
-						return libraryPlaylist;
+						return m_iTunesApp.LibraryPlaylist;
 					}
 				}
 				catch (Exception e)
@@ -1108,7 +1104,7 @@ namespace AxITunesProxy
 		{
 			if (ElapsedTime != null)
 			{
-				ElapsedTime((string)elapsedTime);
+				ElapsedTime(elapsedTime);
 			}
 		}
 
@@ -1146,7 +1142,7 @@ namespace AxITunesProxy
 
 				for (int tracknum = 1; tracknum <= m_iTunesApp.LibraryPlaylist.Tracks.Count; tracknum++)
 				{
-					IITTrack tempTrack = m_iTunesApp.LibraryPlaylist.Tracks[tracknum] as IITTrack;
+					IITTrack tempTrack = m_iTunesApp.LibraryPlaylist.Tracks[tracknum];
 
 					if (!Contains(m_AlbumsList, tempTrack.Album))
 					{
