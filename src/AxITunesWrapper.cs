@@ -353,20 +353,19 @@ namespace AxITunesProxy
 					{
 						IITArtwork artwork = artworkColl[1];
 						
-						int artworkformat = (int)artwork.Format;
 						bool bOKtoSave = true;
-						switch (artworkformat)
+						switch (artwork.Format)
 						{
-							case 0:
+							case ITArtworkFormat.ITArtworkFormatUnknown:
 								bOKtoSave = false;
 								break;
-							case 1:
+							case ITArtworkFormat.ITArtworkFormatJPEG:
 								strTrackArtworkFilepath += ".jpg";
 								break;
-							case 2:
+							case ITArtworkFormat.ITArtworkFormatPNG:
 								strTrackArtworkFilepath += ".png";
 								break;
-							case 3:
+							case ITArtworkFormat.ITArtworkFormatBMP:
 								strTrackArtworkFilepath += ".bmp";
 								break;
 							default:
